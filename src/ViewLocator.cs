@@ -7,7 +7,7 @@ namespace UIFlow.Server
 {
     public class ViewLocator : IDataTemplate
     {
-        public IControl? Build(object? data)
+        public Control? Build(object? data)
         {
             if (data is null)
                 return null;

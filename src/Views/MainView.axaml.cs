@@ -20,7 +20,7 @@ namespace UIFlow.Server.Views
         {
             InitializeComponent();
             StopButton.IsEnabled = false;
-            IPBox.Items = GetIPs();
+            IPBox.ItemsSource = GetIPs();
         }
 
         void StartServerHandler(object sender, RoutedEventArgs e) 
