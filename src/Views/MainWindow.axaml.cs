@@ -28,7 +28,7 @@ namespace UIFlow.Server.Views
             try
             {
                 var client = new HttpClient();
-                var response = await client.GetAsync("https://static-cdn.example/uiflow-local-server/app.info");
+                var response = await client.GetAsync(Environment.GetEnvironmentVariable("APP_INFO_URL") ?? "https://static-cdn.example/uiflow-local-server/app.info");
                 if (response.IsSuccessStatusCode)
                 {
                     var version = await response.Content.ReadAsStringAsync();

@@ -1,0 +1,6 @@
+namespace UIFlow.Server.ViewModels
+{
+    public class UpdateWindowModel : ViewModelBase
+    {
+    }
+}
