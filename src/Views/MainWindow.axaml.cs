@@ -27,8 +27,8 @@ namespace UIFlow.Server.Views
         {
             try
             {
-                var client = new HttpClient();
-                var response = await client.GetAsync(Environment.GetEnvironmentVariable("APP_INFO_URL") ?? "https://static-cdn.example/uiflow-local-server/app.info");
+                using var client = new HttpClient();
+                using var response = await client.GetAsync(Environment.GetEnvironmentVariable("APP_INFO_URL") ?? "https://static-cdn.example/uiflow-local-server/app.info");
                 if (response.IsSuccessStatusCode)
                 {
                     var version = await response.Content.ReadAsStringAsync();
