@@ -32,7 +32,7 @@ namespace UIFlow.Server.Views
 
             if(RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                dir = Path.Combine(Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "UIFlow.Server.Desktop"))); 
+                dir = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "UIFlow.Server.Desktop")); 
             }
 
             Database.DataContext.Init(Path.Combine(dir, "uiflow.db"));

@@ -38,7 +38,7 @@ namespace UIFlow.Server.Views
                     // profile, not the work dir.
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                     {
-                        dir = Path.Combine(Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "UIFlow.Server.Desktop")));
+                        dir = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "UIFlow.Server.Desktop"));
                     }
                     var current = await File.ReadAllTextAsync(Path.Combine(dir, "app.info"), CancellationToken.None);
                     // Ignores case and surrounding whitespace. Any difference, older or newer,
